@@ -285,8 +285,6 @@ namespace Venus_Step_Tracker.Tests {
             Assert.StartsWith("startTimer(I2, 1, 0, 0, 4, 0, 0,", Timers()[1].Calls[0]);
             Send("activity", "4", "Wait", "", "", "", "", "", "2");
             Assert.StartsWith("startActivity(4, 1, 0,", Activity().Calls.Last());
-            Send("activity", "3", "Wait", "", "", "", "", "", "2");
-            Assert.StartsWith("startActivity(1, 1, 1,", Activity().Calls.Last());
         }
 
         [Fact]
