@@ -25,7 +25,6 @@ namespace Venus_Step_Tracker {
             this.rtb.BorderStyle = BorderStyle.None;
             this.rtb.Location = new Point(10, 10);
             this.rtb.Name = "rtb";
-            this.rtb.ReadOnly = true;
             this.rtb.TabIndex = 0;
             this.rtb.LinkClicked += new LinkClickedEventHandler(this.rtb_LinkClicked);
             // 
@@ -34,7 +33,6 @@ namespace Venus_Step_Tracker {
             this.rtb_back.BorderStyle = BorderStyle.FixedSingle;
             this.rtb_back.Location = new Point(0, 0);
             this.rtb_back.Name = "rtb_back";
-            this.rtb_back.ReadOnly = true;
             this.rtb_back.TabStop = false;
             // 
             // Form2
