@@ -295,18 +295,18 @@ namespace Venus_Step_Tracker {
                 AppendColoredText(this.myFormTrace.rtb, ColorTraceText, "***** " + this.traceTitle + " *****");
                 File.Delete(resetFile);
             }
-            // A command is read only when venus_io.txt is absent and NewTask.txt exists.
+            // A command is read only when venus_io.txt is absent and NewTask.txt exists and is not
+            // empty; an empty file is still being written and is left for a later pass.
             // gui_io.txt is created for the duration of the read and deleted once the command file
             // is gone, so the run software can tell this side is busy.
-            if (!(File.Exists(this.venus_ioFile)) && (File.Exists(this.newTaskFile))) {
+            if (!(File.Exists(this.venus_ioFile)) && (File.Exists(this.newTaskFile)) && new FileInfo(this.newTaskFile).Length > 0) {
                 using (StreamWriter sw = new StreamWriter(this.GUIioFile)) {
                     sw.Write("");
                 }
                 using (TextReader tr = new StreamReader(this.newTaskFile, Encoding.Default)) {
                     // Only the first line is used, split on the shared delimiter; none of its
-                    // characters is special in a regex, so it splits literally. An empty file
-                    // makes ReadLine return null, which Regex.Split rejects. A command with fewer
-                    // fields than its branch indexes throws IndexOutOfRangeException.
+                    // characters is special in a regex, so it splits literally. A command with
+                    // fewer fields than its branch indexes throws IndexOutOfRangeException.
                     this.newTaskParams = Regex.Split(tr.ReadLine(), this.CustomDelimiter);
                 }
                 File.Delete(this.newTaskFile);

@@ -108,6 +108,13 @@ namespace Venus_Step_Tracker.Tests {
             Assert.True(Ui(() => form.Visible && TraceWindow().Visible));
             Assert.Equal("***** Tests ******", TraceLines()[1]);
             Assert.False(File.Exists(Path.Combine(folder, "NewTask.txt")));
+            // A command file that is still empty is left for a later pass.
+            File.WriteAllText(Path.Combine(folder, "NewTask.txt"), "");
+            Thread.Sleep(1200);
+            Assert.True(File.Exists(Path.Combine(folder, "NewTask.txt")));
+            Assert.False(File.Exists(Path.Combine(folder, "gui_io.txt")));
+            Send("customtrace", "Written late");
+            Assert.EndsWith("] Written late", TraceLines().Last());
         }
 
         [Fact]
