@@ -607,6 +607,7 @@ namespace Venus_Step_Tracker {
                 title = myTimers[index].timerTitle;
                 if (!TimerIsRunning) {
                     this.Controls.Remove(this.myTimers[index].flashInstance);
+                    this.myTimers[index].flashInstance.Dispose();
                     this.myTimers.RemoveAt(index);
                     if ((this.g_showingActivity && this.myTimers.Count > 1) || (this.myTimers.Count > 2)) {
                         this.toggleExpand("small");
