@@ -827,14 +827,15 @@ namespace Venus_Step_Tracker {
         /// <param name="TextControl">Textbox</param>
         /// <param name="HighlightColor">Color to use to hightlight text</param>
         public void HighlightLastLine(RichTextBox TextControl, Color HighlightColor) {
-            //Remove all empty lines
-            TextControl.Text = TextControl.Text.Trim();
+            //Remove the empty lines at the end, keeping the colours of the text
+            TextControl.Select(TextControl.Text.TrimEnd().Length, TextControl.TextLength);
+            TextControl.SelectedText = "";
 
             //Set the selection start to zero
             TextControl.SelectionStart = 0;
 
-            //With a selection length of zero so nothing is really highlighted
-            TextControl.SelectionLength = 0;
+            //Select all the text so no earlier line stays highlighted
+            TextControl.SelectionLength = TextControl.TextLength;
 
             //Reset the background color so nothing is highlighted
             TextControl.SelectionBackColor = ColorTraceBg;
