@@ -1,5 +1,4 @@
 namespace Venus_Step_Tracker {
-    using System.Collections;
     using System;
     using System.Collections;
     using System.Collections.Generic;
