@@ -242,7 +242,7 @@ namespace Venus_Step_Tracker {
             this.myFormTrace.rtb_back.Height = this.myFormTrace.Height - 2;
             this.swfActivity.Size = new System.Drawing.Size(timerWidth, activitySWFHeight);
             // Every timer is reset to the big height; callers then reapply the collapse rule.
-            for (int i = myTimers.Count - 1; i + 1 > 0; i--) {
+            for (int i = myTimers.Count - 1; i >= 0; i--) {
                 myTimers[i].flashInstance.Size = new System.Drawing.Size(timerWidth, timerHeight_big);
             }
         }
@@ -394,7 +394,7 @@ namespace Venus_Step_Tracker {
         }
 
         private void CheckActiveElementsAndExit() {
-            for (int i = myTimers.Count - 1; i + 1 > 0; i--) {
+            for (int i = myTimers.Count - 1; i >= 0; i--) {
                 // Every pass rewrites each running timer's status file, so the run software sees
                 // elapsed and remaining seconds refreshed about twice a second.
                 this.UpdateTimer(myTimers[i].timerID, true, 0);
@@ -483,7 +483,7 @@ namespace Venus_Step_Tracker {
             bool firstTimer = false;
             // With the design sizes, activity 114 and two big timers: buttons at 130, first timer
             // top 178 - 16 = 162, next at 162 + 140 + 16 = 318.
-            for (int i = myTimers.Count - 1; i + 1 > 0; i--) {
+            for (int i = myTimers.Count - 1; i >= 0; i--) {
                 if (!firstTimer) {
                     curH = curH - this.starting_Y_pos;
                     firstTimer = true;
