@@ -425,14 +425,14 @@ namespace Venus_Step_Tracker {
                 case "Finish":
                     // Stopped by user = 1
                     // Ended normally  = 0 
-                    this.UpdateTimer((string)((object[])e.FunctionCall.Arguments)[0], false, Convert.ToInt32(((object[])e.FunctionCall.Arguments)[1]));
+                    this.UpdateTimer((string)e.FunctionCall.Arguments[0], false, Convert.ToInt32(e.FunctionCall.Arguments[1]));
                     break;
                 case "ChangeView":
-                    this.ChangeView((string)((object[])e.FunctionCall.Arguments)[0], (string)((object[])e.FunctionCall.Arguments)[1]);
+                    this.ChangeView((string)e.FunctionCall.Arguments[0], (string)e.FunctionCall.Arguments[1]);
                     this.SortTimers();
                     break;
                 case "ActivityButtonPressed":
-                    this.ActivityButtonPressed((string)((object[])e.FunctionCall.Arguments)[0], (string)((object[])e.FunctionCall.Arguments)[1], (string)((object[])e.FunctionCall.Arguments)[2]);
+                    this.ActivityButtonPressed((string)e.FunctionCall.Arguments[0], (string)e.FunctionCall.Arguments[1], (string)e.FunctionCall.Arguments[2]);
                     this.SortTimers();
                     break;
             }
@@ -570,7 +570,7 @@ namespace Venus_Step_Tracker {
                 case "3": showBatt = "1"; showPuck = "1"; iconIndex = "1"; break;
             }
             // Arguments are positional; the movie receives them in exactly this order.
-            myProxy.Call("startTimer", this.myTimers[this.myTimers.Count - 1].timerID, sHour, sMin, sSec, iconIndex, showBatt.ToString(), showPuck.ToString(), title, txt1, txt2, isStoppable);
+            myProxy.Call("startTimer", this.myTimers[this.myTimers.Count - 1].timerID, sHour, sMin, sSec, iconIndex, showBatt, showPuck, title, txt1, txt2, isStoppable);
             // Timers collapse when an activity is showing and there are at least two timers, or
             // when there are three or more.
             if ((this.g_showingActivity && this.myTimers.Count > 1) || (this.myTimers.Count > 2)) {
