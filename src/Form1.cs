@@ -328,8 +328,7 @@ namespace Venus_Step_Tracker {
                     this.addToTrace(this.newTaskParams[1]);
                 }
                 if (this.newTaskParams[0].ToLower() == "customtracefile") {
-                    String filepath = newTaskParams[2];
-                    FileInfo file = new FileInfo(filepath);
+                    FileInfo file = new FileInfo(this.newTaskParams[2]);
                     this.addToTrace(this.NotNullString(this.newTaskParams[1]) + "file://" + file.FullName.Replace(' ', '\u00A0'));
                 }
                 if (this.newTaskParams[0].ToLower() == "activity") {
@@ -590,7 +589,6 @@ namespace Venus_Step_Tracker {
         private void UpdateTimer(string sTimerID, bool TimerIsRunning, int StoppedByUser) {
             string title = "title";
             int index = -1;
-            int iStoppedByUser = StoppedByUser; // si StoppedByUser = 2 we stopped it with a library command
             for (int i = 0; i < this.myTimers.Count; i++) {
                 if (String.Equals(myTimers[i].timerID, sTimerID, StringComparison.OrdinalIgnoreCase)) {
                     index = i;
@@ -623,7 +621,7 @@ namespace Venus_Step_Tracker {
             int secondsRemaining = Convert.ToInt32(t.TotalSeconds);
             // A timer that ended normally reports its full duration as elapsed and 0 remaining,
             // rather than the time measured now.
-            if (!TimerIsRunning && iStoppedByUser == 0) {
+            if (!TimerIsRunning && StoppedByUser == 0) {
                 t = finishDate - startDate;
                 secondsElapsed = Convert.ToInt32(t.TotalSeconds);
                 secondsRemaining = 0;
@@ -668,10 +666,10 @@ namespace Venus_Step_Tracker {
                 using (StreamWriter sw3 = new StreamWriter(Path.GetDirectoryName(Application.ExecutablePath) + "\\" + sTimerID + "_finished.timer")) {
                     String endMethod = " at " + String.Format("{0:u}", thisMoment);
                     String endedStatus = "0: Timer finished OK" + endMethod;
-                    if (iStoppedByUser == 1) {
+                    if (StoppedByUser == 1) {
                         endedStatus = "1: Stopped By the user" + endMethod;
                     }
-                    if (iStoppedByUser == 2) {
+                    if (StoppedByUser == 2) {
                         endedStatus = "2: Stopped with a library command" + endMethod;
                     }
                     sw3.WriteLine(endedStatus);
