@@ -146,7 +146,7 @@ namespace Venus_Step_Tracker {
         List<FlashTimer> myTimers = new List<FlashTimer>();
         Form2 myFormTrace = new Form2();
         Color ColorTraceBg = Color.Lavender;
-        Color ColortraceBgHighlight = Color.LightSteelBlue;
+        Color ColorTraceBgHighlight = Color.LightSteelBlue;
         Color ColorTraceTime = Color.DimGray;
         Color ColorTraceText = Color.Black;
         string traceTitle = "StepTracker";
@@ -678,8 +678,8 @@ namespace Venus_Step_Tracker {
                 TimeSpan ts = TimeSpan.FromSeconds(secondsElapsed);
                 string elapsed = String.Format("{0:D2}h:{1:D2}m:{2:D2}s", ts.Hours, ts.Minutes, ts.Seconds);
                 ts = TimeSpan.FromSeconds(secondsRemaining);
-                string remainind = String.Format("{0:D2}h:{1:D2}m:{2:D2}s", ts.Hours, ts.Minutes, ts.Seconds);
-                this.addToTrace("Finish " + title + " (Elapsed:" + elapsed + ",   Remaining:" + remainind + ")");
+                string remaining = String.Format("{0:D2}h:{1:D2}m:{2:D2}s", ts.Hours, ts.Minutes, ts.Seconds);
+                this.addToTrace("Finish " + title + " (Elapsed:" + elapsed + ",   Remaining:" + remaining + ")");
                 this.VerticalScroll.Value = 0;
             }
             File.Delete(this.GUIioFile);
@@ -770,7 +770,7 @@ namespace Venus_Step_Tracker {
                 this.myFormTrace.rtb.AppendText(Environment.NewLine);
                 AppendColoredText(this.myFormTrace.rtb, ColorTraceTime, "[" + DateTime.Now.ToString("HH:mm:ss") + "] ");
                 AppendColoredText(this.myFormTrace.rtb, ColorTraceText, str);
-                HighlightLastLine(this.myFormTrace.rtb, ColortraceBgHighlight);
+                HighlightLastLine(this.myFormTrace.rtb, ColorTraceBgHighlight);
             }
         }
 
@@ -841,10 +841,10 @@ namespace Venus_Step_Tracker {
             string LastLine = TextControl.Lines[TextControl.Lines.Count() - 1];
 
             //Get the start position of the last line
-            int LastSpacePosition = TextControl.Text.LastIndexOf(LastLine);
+            int LastLineStart = TextControl.Text.LastIndexOf(LastLine);
 
             //Set the start of the selection to the start of the last line
-            TextControl.SelectionStart = LastSpacePosition;
+            TextControl.SelectionStart = LastLineStart;
 
             //Extend the selection to the end of the text
             TextControl.SelectionLength = TextControl.Text.Length - 1;
